@@ -61,7 +61,7 @@ static partial class UsageStats
     public static void Send(string? href, JsonObject? body)
     {
         if (!Uri.TryCreate(href, UriKind.Absolute, out var url)
-            || url.Scheme != "https" || url.Host != "t.writing-stats.example") return;
+            || url.Scheme != "https" || url.Host != "t.ingest.example") return;
         var name = body?["event"]?.GetValue<string>();
         // "$exception" is the only name let through that fails the pattern.
         if (name == null || (!EventName().IsMatch(name) && name != "$exception")) return;

@@ -1,5 +1,5 @@
-// Stand-in of the extension's telemetry settings: everything off and no destination, so nothing is ever sent.
-export const TELEMETRY_ENABLED = false;
-export const ERROR_TELEMETRY_ENABLED = false;
-export const POSTHOG_API_KEY = '';
-export const POSTHOG_HOST = '';
+// Stand-in of the extension's telemetry settings: on, to the ingestion host the app accepts, with a stand-in key.
+export const TELEMETRY_ENABLED = true;
+export const ERROR_TELEMETRY_ENABLED = true;
+export const POSTHOG_API_KEY = 'stand-in-key';
+export const POSTHOG_HOST = 'https://t.ingest.example';
