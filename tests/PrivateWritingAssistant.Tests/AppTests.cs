@@ -89,9 +89,14 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
         // Quick Actions are the extension's own setting: written to the runtime's storage
         var runtime = running.Field<ExtensionRuntime>("runtime");
         running.OnUi(running.Item(Strings.L("quick_actions_name")).PerformClick);
-        var write = RuntimeTests.Told(runtime).Last();
-        Assert.Equal("storageWrite", write.Method);
-        Assert.False(write.Args[0]["quickActionsEnabled"]!["newValue"]!.GetValue<bool>());
+        Assert.True(Until(() => runtime.LatestStorage["quickActionsEnabled"]?.GetValue<bool>() == false));
+    }
+
+    /// <summary>The UI thread's messages (the pages' posts, timers, fetch answers) arrive while this waits.</summary>
+    internal static bool Until(Func<bool> done)
+    {
+        for (var tries = 0; tries < 100 && !done(); tries++) Thread.Sleep(100);
+        return done();
     }
 
     static readonly HttpClient Http = new();
@@ -207,14 +212,75 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
     }
 
     [Fact]
-    public void UsageEvents_WaitForTheRuntimeAndGoOnceItIsReady()
+    public void TheRuntime_GetsReadyOnItsPageAndReplaysWhatWaited()
+    {
+        ExtensionRuntime runtime = null!;
+        running.OnUi(() =>
+        {
+            runtime = new ExtensionRuntime(false);
+            runtime.SetStorage(new JsonObject { ["waited"] = 7 });
+            _ = runtime.StartAsync();
+        });
+        try
+        {
+            Assert.True(Until(() => runtime.Ready));
+            Assert.True(Until(() => runtime.LatestStorage["waited"]?.GetValue<int>() == 7));
+            Assert.Contains("\"waited\":7", File.ReadAllText(Path.Combine(Paths.Data, "runtime-storage.json")));
+            Assert.Contains("[runtime] ready (extension 0.1.0)", File.ReadAllText(Paths.Log));
+        }
+        finally { running.OnUi(runtime.Dispose); }
+    }
+
+    [Fact]
+    public void TheUsageStatsSwitch_ComesBackFromTheWorkerToTheIngestionHostAndLeavesOnceTold()
     {
         var runtime = running.Field<ExtensionRuntime>("runtime");
-        UsageStats.Record("app_waiting_event");
-        Assert.DoesNotContain(RuntimeTests.Told(runtime), c => c.Method == "message");
-        // The page says it is ready, as the runtime's page does
-        running.OnUi(() => RuntimeTests.FromWorker(runtime, "{\"kind\":\"ready\"}"));
-        Assert.Contains(RuntimeTests.Told(runtime), c => c.Method == "message" && c.Args[1]["event"]?.GetValue<string>() == "app_waiting_event");
+        Assert.True(Until(() => runtime.Ready));
+        var sent = new List<(string Url, JsonObject Body)>();
+        running.OnUi(() => runtime.OnTelemetry = (url, body) => sent.Add((url, body)));
+        try
+        {
+            running.OnUi(running.Item(Strings.L("settings_stats_heading")).PerformClick);
+            Assert.True(Until(() => sent.ToList().Any(s => s.Body["event"]!.GetValue<string>() == "usage_stats_toggled")));
+            var (url, body) = sent.First(s => s.Body["event"]!.GetValue<string>() == "usage_stats_toggled");
+            Assert.Equal("https://t.ingest.example/capture/", url);
+            (Settings.Current.UsageStatsNoticeShown, Settings.Current.UsageStats) = (false, false);
+            UsageStats.Send(url, body);
+            Assert.Null(body["properties"]!["app"]);
+            Settings.Current.UsageStatsNoticeShown = true;
+            UsageStats.Send(url, body);
+            Assert.Equal("windows_app", body["properties"]!["app"]!.GetValue<string>());
+        }
+        finally { running.OnUi(() => runtime.OnTelemetry = UsageStats.Send); running.OnUi(running.Item(Strings.L("settings_stats_heading")).PerformClick); }
+    }
+
+    [Fact]
+    public void APortsCheck_IsAnsweredThroughLlamaServerAndWithAnErrorWithoutIt()
+    {
+        var runtime = running.Field<ExtensionRuntime>("runtime");
+        var server = running.Field<LlamaServer>("server");
+        Assert.True(Until(() => runtime.Ready));
+        JsonNode? Check()
+        {
+            JsonNode? answer = null;
+            running.OnUi(() =>
+            {
+                var port = runtime.Connect("odgc", "native://notepad");
+                port.OnMessage = m => answer = m;
+                port.Post(new JsonObject { ["type"] = "check", ["items"] = new JsonArray(new JsonObject { ["key"] = "k", ["text"] = "it work well." }) });
+            });
+            Assert.True(Until(() => answer is not null));
+            return answer;
+        }
+        running.OnUi(server.Stop);
+        Assert.StartsWith("unavailable", Check()!["error"]!.GetValue<string>());
+        var model = Path.Combine(Paths.Data, "check.gguf");
+        File.WriteAllText(model, "GGUF");
+        running.OnUi(() => server.Start(model, "check"));
+        Assert.True(Until(() => LlamaServer.Health().Result == 200));
+        var answered = Check()!;
+        Assert.Equal(("k", 0), (answered["key"]!.GetValue<string>(), answered["corrections"]!.AsArray().Count));
+        Assert.Null(answered["error"]);
     }
 }
 
@@ -278,29 +344,21 @@ public sealed class StartAndReportTests
     [InlineData("app_server", "load", "exit 4", false)]
     public void NativeReports_SendOnlyTheAppsOwnWellFormedErrors(string area, string stage, string code, bool sent)
     {
-        var config = Path.Combine(ExtensionRuntime.Root, "common", "telemetry-config.js");
-        var given = File.ReadAllText(config);
         var sentFile = Path.Combine(Paths.Data, "errors-sent.json");
         File.Delete(sentFile);
         (Settings.Current.UsageStats, Settings.Current.UsageStatsNoticeShown) = (true, true);
-        try
-        {
-            File.WriteAllText(config, "export const TELEMETRY_ENABLED = true;\nexport const ERROR_TELEMETRY_ENABLED = true;\n" +
-                "export const POSTHOG_API_KEY = 'key';\nexport const POSTHOG_HOST = 'https://t.ingest.example';\n");
-            ErrorReport.RuntimeDown();
-            ErrorReport.Report(area, stage, code, new JsonObject { ["hostname"] = "notepad", ["deep"] = new JsonObject() });
-            Assert.Equal(sent, File.Exists(sentFile) && File.ReadAllText(sentFile).Contains($"{area}/{stage}/{code}/notepad"));
-        }
-        finally { File.WriteAllText(config, given); }
+        ErrorReport.RuntimeDown();
+        ErrorReport.Report(area, stage, code, new JsonObject { ["hostname"] = "notepad", ["deep"] = new JsonObject() });
+        Assert.Equal(sent, File.Exists(sentFile) && File.ReadAllText(sentFile).Contains($"{area}/{stage}/{code}/notepad"));
     }
 
     [Theory]
-    [InlineData("https://t.writing-stats.example/i/", "suggestion_shown", true, true, true)]
-    [InlineData("https://t.writing-stats.example/i/", "usage_stats_toggled", true, false, true)]    // The switch itself always goes
-    [InlineData("https://t.writing-stats.example/i/", "suggestion_shown", true, false, false)]
-    [InlineData("https://t.writing-stats.example/i/", "suggestion_shown", false, true, false)]     // Not before people were told
+    [InlineData("https://t.ingest.example/i/", "suggestion_shown", true, true, true)]
+    [InlineData("https://t.ingest.example/i/", "usage_stats_toggled", true, false, true)]    // The switch itself always goes
+    [InlineData("https://t.ingest.example/i/", "suggestion_shown", true, false, false)]
+    [InlineData("https://t.ingest.example/i/", "suggestion_shown", false, true, false)]     // Not before people were told
     [InlineData("https://elsewhere.example/i/", "suggestion_shown", true, true, false)]
-    [InlineData("https://t.writing-stats.example/i/", "Bad Name", true, true, false)]
+    [InlineData("https://t.ingest.example/i/", "Bad Name", true, true, false)]
     public void UsageEvents_LeaveOnlyToTheStatsHostOnceAllowed(string url, string name, bool told, bool enabled, bool sent)
     {
         (Settings.Current.UsageStatsNoticeShown, Settings.Current.UsageStats) = (told, enabled);

@@ -1,6 +1,7 @@
 // Stand-in of the extension's background worker: it keeps storage and ports, asks llama-server for a
 // port's check (each sentence's corrections are the words its reply changed), and passes the app's
-// usage events and error reports on as telemetry when common/telemetry-config.js turns it on.
+// usage events, error reports and the usage statistics switch on as telemetry when
+// common/telemetry-config.js turns it on.
 import { TELEMETRY_ENABLED, ERROR_TELEMETRY_ENABLED, POSTHOG_API_KEY, POSTHOG_HOST } from '../common/telemetry-config.js';
 
 const boot = self.__pwaBoot;
@@ -64,6 +65,10 @@ self.__pwaRuntime = {
     }
     post({ kind: 'storageChanged', changes: out });
     post({ kind: 'storage', items: storage });
+    // The switch itself is told, on and off, so the count follows it.
+    const stats = out.usageStatsEnabled;
+    if (stats && 'newValue' in stats && stats.newValue !== stats.oldValue)
+      telemetry({ type: 'odgc-telemetry', event: 'usage_stats_toggled', props: { enabled: stats.newValue } });
   },
   // The app's answer to a native request; this worker never asks one.
   reply() {},
