@@ -347,7 +347,7 @@ internal sealed class ExtensionRuntime : IDisposable
     public Task<JsonNode?> Store(string method, params JsonNode?[] args) =>
         Evaluate($"(() => {{ const r = __pwaStore.{method}.apply(__pwaStore, " +
                  new JsonArray(args.Select(a => a?.DeepClone()).ToArray()).ToJsonString() +
-                 "); return r === undefined ? null : r; }})()");
+                 "); return r === undefined ? null : r; })()");
 
     private async Task Run(string script, string what)
     {
