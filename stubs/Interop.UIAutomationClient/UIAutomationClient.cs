@@ -155,8 +155,8 @@ namespace Interop.UIAutomationClient
     /// <summary>The stand-in field (see the top): the element, its text pattern and its value pattern.</summary>
     internal sealed class Field : IUIAutomationElement, IUIAutomationTextPattern2, IUIAutomationValuePattern
     {
-        internal static readonly string File = Environment.GetEnvironmentVariable("PWA_FIELD_FILE");
-        internal static readonly string Process = Environment.GetEnvironmentVariable("PWA_FIELD_PID");
+        internal static string File => Environment.GetEnvironmentVariable("PWA_FIELD_FILE");
+        internal static string Process => Environment.GetEnvironmentVariable("PWA_FIELD_PID");
         internal static readonly tagRECT Bounds = new tagRECT { left = 200, top = 200, right = 1000, bottom = 600 }; // as win32.c's field_rect
         internal const int CellWidth = 10, CellHeight = 20;
         private const int UIA_E_ELEMENTNOTAVAILABLE = unchecked((int)0x80040201);

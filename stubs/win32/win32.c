@@ -53,19 +53,20 @@ static int ascii_text(WCHAR *text, int max, const char *ascii) {
 
 /* ---------- the stand-in field (see the top) ---------- */
 
-/* Read from the environment as the library loads: the text file, the process of the app in front
-   (its main thread has the same id on Linux) and the field's window, 0 when there is no field. */
+/* Read from the environment at each look: the text file, the process of the app in front (its main
+   thread has the same id on Linux) and the field's window, 0 when there is no field. */
 static const char *field_file;
 static UINT field_process;
 static HANDLE field_window;
 static const RECT field_rect = { 200, 200, 1000, 600 }; /* the same in UIAutomationClient.cs */
 
-__attribute__((constructor)) static void find_field(void) {
+static HANDLE field(void) {
     const char *process = getenv("PWA_FIELD_PID");
     field_file = getenv("PWA_FIELD_FILE");
-    if (!field_file || !process) return;
+    if (!field_file || !process) return 0;
     field_process = (UINT)atoi(process);
-    field_window = new_handle();
+    if (!field_window) field_window = new_handle();
+    return field_window;
 }
 
 static char *selection_file(void) {
@@ -132,8 +133,8 @@ HANDLE SetWinEventHook(UINT min, UINT max, HANDLE module, WINEVENTPROC proc, UIN
     HANDLE hook = new_handle();
     struct timespec now;
     clock_gettime(CLOCK_MONOTONIC, &now);
-    if (field_window && min <= EVENT_OBJECT_FOCUS && EVENT_OBJECT_FOCUS <= max)
-        proc(hook, EVENT_OBJECT_FOCUS, field_window, OBJID_CLIENT, CHILDID_SELF, field_process,
+    if (field() && min <= EVENT_OBJECT_FOCUS && EVENT_OBJECT_FOCUS <= max)
+        proc(hook, EVENT_OBJECT_FOCUS, field(), OBJID_CLIENT, CHILDID_SELF, field_process,
              (UINT)(now.tv_sec * 1000 + now.tv_nsec / 1000000));
     return hook;
 }
@@ -144,18 +145,18 @@ intptr_t CallNextHookEx(HANDLE hook, int code, intptr_t message, intptr_t data) 
 
 /* No Windows windows but the field's: none at a point, none owning another, no thread behind one.
    The field's window is in front, a top-level window of its own, of the app's process. */
-HANDLE GetForegroundWindow(void) { return field_window; }
+HANDLE GetForegroundWindow(void) { return field(); }
 BOOL SetForegroundWindow(HANDLE window) { return 0; }
 HANDLE WindowFromPoint(POINT point) { return 0; }
-HANDLE GetAncestor(HANDLE window, UINT flags) { return window == field_window ? window : 0; }
+HANDLE GetAncestor(HANDLE window, UINT flags) { return window == field() ? window : 0; }
 UINT GetWindowThreadProcessId(HANDLE window, UINT *process) {
-    UINT found = window && window == field_window ? field_process : 0;
+    UINT found = window && window == field() ? field_process : 0;
     if (process) *process = found;
     return found;
 }
 BOOL AttachThreadInput(UINT thread, UINT to, BOOL attach) { return 0; }
 int GetClassNameW(HANDLE window, WCHAR *name, int max) {
-    return window && window == field_window ? ascii_text(name, max, "Edit") : no_text(name, max);
+    return window && window == field() ? ascii_text(name, max, "Edit") : no_text(name, max);
 }
 int GetWindowTextLengthW(HANDLE window) { return 0; }
 int GetWindowTextW(HANDLE window, WCHAR *text, int max) { return no_text(text, max); }
@@ -163,7 +164,7 @@ int GetWindowLongW(HANDLE window, int index) { return 0; }
 int SetWindowLongW(HANDLE window, int index, int value) { return 0; }
 BOOL SetWindowPos(HANDLE window, HANDLE after, int x, int y, int width, int height, UINT flags) { return 1; }
 BOOL GetWindowRect(HANDLE window, RECT *rect) { /* no such window but the field's */
-    if (!window || window != field_window) return 0;
+    if (!window || window != field()) return 0;
     *rect = field_rect;
     return 1;
 }
@@ -178,7 +179,7 @@ enum { INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 2, KEYEVENTF_UNICODE = 4, VK_RETURN
 
 UINT SendInput(UINT count, INPUT *inputs, int size) {
     size_t length, sel[2];
-    WCHAR *text = field_window ? read_field(&length, sel) : 0;
+    WCHAR *text = field() ? read_field(&length, sel) : 0;
     if (!text) return 0;
     UINT taken = 0;
     for (UINT i = 0; i < count; i++) {

@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Text.Json.Nodes;
+using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 
 namespace PrivateWritingAssistant.Tests;
@@ -16,7 +18,7 @@ public sealed class RunningApp : IDisposable
         var made = new TaskCompletionSource<TrayApp>();
         thread = new Thread(() =>
         {
-            using var app = new TrayApp([]);
+            using var app = new TrayApp(["--test-answers"]);     // each sentence gets one correction in other apps
             made.SetResult(app);
             Application.Run(app);
         });
@@ -25,7 +27,9 @@ public sealed class RunningApp : IDisposable
         App = made.Task.Result;
     }
 
-    internal T Field<T>(string name) => (T)typeof(TrayApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(App)!;
+    internal T Field<T>(string name) => Of<T>(App, name);
+
+    internal static T Of<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
     internal void OnUi(Action action) => Field<SynchronizationContext>("ui").Send(_ => action(), null);
 
@@ -281,6 +285,77 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
         var answered = Check()!;
         Assert.Equal(("k", 0), (answered["key"]!.GetValue<string>(), answered["corrections"]!.AsArray().Count));
         Assert.Null(answered["error"]);
+    }
+
+    [Fact]
+    public void AFieldInFront_GetsItsWordsUnderlined()
+    {
+        using var field = new FieldInFront(running, "i think this are fine. it work well.");
+        Assert.True(Until(() => field.Logged("2 underlined word(s), first at 390,219 in sleep")));
+    }
+
+    [Fact]
+    public void AFixAppliedFromTheCard_LandsInTheFieldWhichIsCheckedAgain()
+    {
+        using var field = new FieldInFront(running, "i think this are fine. it work well.");
+        Assert.True(Until(() => field.Logged("2 suggestion(s) in sleep")));
+        var checker = running.Field<EveryAppChecker>("everyApp");
+        running.OnUi(RunningApp.Of<BadgeWindow>(checker, "badge").Clicked!);     // the list opens
+        var panel = RunningApp.Of<OverlayPanel>(checker, "panel");
+        Assert.True(Until(() => panel.Open));
+        running.OnUi(() =>
+        {
+            var id = running.Field<ExtensionRuntime>("runtime").Evaluate("__pwaStore.build({}).field.find(f => f.original === 'fine').id").Result!.ToJsonString();
+            RunningApp.Of<WebView2>(panel, "view").CoreWebView2.ExecuteScriptAsync($"__pwaOverlay.press('apply', {id})");
+        });
+        Assert.True(Until(() => field.Text == "i think this are Fine. it work well."));
+        Assert.True(Until(() => field.Logged("1 of 1 fix(es) written in sleep: select+type") && field.Logged("2 sentences, 1 to check")));
+    }
+
+    [Fact]
+    public void AQuickActionsApply_LandsInTheField()
+    {
+        using var field = new FieldInFront(running, "i think this is fine.");
+        QuickActions? quick = null;
+        Assert.True(Until(() => (quick = RunningApp.Of<QuickActions?>(running.Field<EveryAppChecker>("everyApp"), "quick")) is not null
+            && RunningApp.Of<bool>(quick, "loaded") && field.Logged("a field in sleep")));
+        running.OnUi(() => RunningApp.Of<WebView2>(quick!, "view").CoreWebView2.ExecuteScriptAsync(
+            "chrome.webview.postMessage({ kind: 'native', action: 'apply', id: 'a', edits: [{ start: 0, end: 1, replacement: 'I' }] })"));
+        Assert.True(Until(() => field.Text == "I think this is fine."));
+        Assert.True(field.Logged("[quick-actions] wrote 1 of 1 change(s) in sleep: select+type"));
+    }
+}
+
+/// <summary>One field of another app in front, as the UI Automation and win32 stand-ins show it: its
+/// text in a file, a sleeping process as the app. Checking is turned off and on, so that the new
+/// engine's focus hook hears of it.</summary>
+sealed class FieldInFront : IDisposable
+{
+    readonly string file = Path.Combine(Paths.Data, "field.txt");
+    readonly Process app = Process.Start("sleep", "600");
+    readonly int logStart = File.ReadAllText(Paths.Log).Length;
+
+    public FieldInFront(RunningApp running, string text)
+    {
+        File.WriteAllText(file, text);
+        File.Delete(file + ".sel");
+        Environment.SetEnvironmentVariable("PWA_FIELD_FILE", file);
+        Environment.SetEnvironmentVariable("PWA_FIELD_PID", app.Id.ToString());
+        var checking = running.Item(Strings.L("safari_app_every_app"));
+        running.OnUi(checking.PerformClick);
+        running.OnUi(checking.PerformClick);
+    }
+
+    public string Text => File.ReadAllText(file);
+
+    public bool Logged(string line) => File.ReadAllText(Paths.Log).Substring(logStart).Contains(line);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PWA_FIELD_FILE", null);
+        Environment.SetEnvironmentVariable("PWA_FIELD_PID", null);
+        File.Delete(file);
+        app.Kill();
     }
 }
 
