@@ -105,11 +105,8 @@ namespace Microsoft.Web.WebView2.Core
         private readonly Dictionary<int, System.Windows.Forms.Timer> timers = new();
         private int lastTimer;
         private string? source;
-        // The current document's engine, its JSON writer and its fetch's answers; null before the
-        // first navigation.
+        // The current document's engine; null before the first navigation.
         private Engine? engine;
-        private JsonSerializer? json;
-        private ObjectInstance? made;
 
         internal CoreWebView2(SynchronizationContext ui) => this.ui = ui;
 
@@ -149,11 +146,12 @@ namespace Microsoft.Web.WebView2.Core
             if (Thread.CurrentThread != thread) throw new InvalidOperationException("CoreWebView2 can only be used on the thread that created it.");
             var result = "null";
             if (engine is { } current)
-                Run(() => result = Json(current.Evaluate(javaScript)), "a script");
+                Run(() => result = Json(current, current.Evaluate(javaScript)), "a script");
             return Task.FromResult(result);
         }
 
-        private string Json(JsValue value) => json!.Serialize(value, JsValue.Undefined, JsValue.Undefined) is { } text && !text.IsUndefined() ? text.ToString() : "null";
+        private static string Json(Engine engine, JsValue value) =>
+            new JsonSerializer(engine).Serialize(value, JsValue.Undefined, JsValue.Undefined) is { } text && !text.IsUndefined() ? text.ToString() : "null";
 
         private void Load(string uri)
         {
@@ -181,10 +179,9 @@ namespace Microsoft.Web.WebView2.Core
         private Engine Start(string folder)
         {
             var engine = new Engine(o => o.EnableModules(folder));
-            json = new JsonSerializer(engine);
             engine.Execute("var self = globalThis, window = globalThis;" +
                 "var console = { log() {}, info() {}, warn() {}, error() {}, debug() {} };");
-            made = (ObjectInstance)engine.Evaluate("({ response: (status, body) => ({ ok: status >= 200 && status < 300, status," +
+            var answers = (ObjectInstance)engine.Evaluate("({ response: (status, body) => ({ ok: status >= 200 && status < 300, status," +
                 " text: () => Promise.resolve(body), json: () => Promise.resolve(body).then(JSON.parse) })," +
                 " error: message => new TypeError(message) })");
             JsValue Function(string name, Func<JsValue[], JsValue> body) => new ClrFunction(engine, name, (_, args) => body(args));
@@ -193,7 +190,7 @@ namespace Microsoft.Web.WebView2.Core
             var webview = new JsObject(engine);
             webview.Set("postMessage", Function("postMessage", args =>
             {
-                var message = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = Json(At(args, 0)) };
+                var message = new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = Json(engine, At(args, 0)) };
                 ui.Post(_ => WebMessageReceived?.Invoke(this, message), null);
                 return JsValue.Undefined;
             }));
@@ -203,7 +200,7 @@ namespace Microsoft.Web.WebView2.Core
             engine.SetValue("setTimeout", Function("setTimeout", args => Timer(engine, args, false)));
             engine.SetValue("setInterval", Function("setInterval", args => Timer(engine, args, true)));
             engine.SetValue("clearTimeout", Function("clearTimeout", args => { Clear((int)TypeConverter.ToNumber(At(args, 0))); return JsValue.Undefined; }));
-            engine.SetValue("fetch", Function("fetch", args => Fetch(engine, TypeConverter.ToString(At(args, 0)), At(args, 1) as ObjectInstance)));
+            engine.SetValue("fetch", Function("fetch", args => Fetch(engine, answers, TypeConverter.ToString(At(args, 0)), At(args, 1) as ObjectInstance)));
             return engine;
         }
 
@@ -226,10 +223,10 @@ namespace Microsoft.Web.WebView2.Core
             if (timers.TryGetValue(id, out var timer)) { timer.Dispose(); timers.Remove(id); }
         }
 
-        private JsValue Fetch(Engine engine, string url, ObjectInstance? init)
+        // answers makes what fetch resolves with (a response) and rejects with (an error).
+        private JsValue Fetch(Engine engine, ObjectInstance answers, string url, ObjectInstance? init)
         {
             var (promise, resolve, reject) = engine.Advanced.RegisterPromise();
-            var answers = made!;
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != "http" || uri.Host != "127.0.0.1")
             {
                 reject(engine.Invoke(answers.Get("error"), "Failed to fetch: no network here"));

@@ -15,9 +15,8 @@ const words = text => [...text.matchAll(/\S+/g)].map(m => ({ word: m[0], start: 
 
 // Each word the reply changed is a correction; a reply of another length replaces the whole sentence.
 function corrections(text, reply) {
-  const was = words(text), now = words(reply.trim());
-  if (was.length !== now.length)
-    return reply.trim() === text.trim() ? [] : [{ start: 0, end: text.length, replacement: reply.trim() }];
+  const was = words(text), now = words(reply);
+  if (was.length !== now.length) return [{ start: 0, end: text.length, replacement: reply.trim() }];
   return was.flatMap((w, i) => w.word === now[i].word ? [] : [{ start: w.start, end: w.end, replacement: now[i].word }]);
 }
 
