@@ -18,9 +18,13 @@ public sealed class RunningApp : IDisposable
         var made = new TaskCompletionSource<TrayApp>();
         thread = new Thread(() =>
         {
-            using var app = new TrayApp(["--test-answers"]);     // each sentence gets one correction in other apps
-            made.SetResult(app);
-            Application.Run(app);
+            try
+            {
+                using var app = new TrayApp(["--test-answers"]);     // each sentence gets one correction in other apps
+                made.SetResult(app);
+                Application.Run(app);
+            }
+            catch (Exception e) when (made.TrySetException(e)) { }     // a start that throws fails the tests instead of stalling them
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -71,7 +75,7 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
     public void Settings_SwitchesAreKept()
     {
         string? Run() => (string?)Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")?.GetValue("PrivateWritingAssistant");
-        Assert.EndsWith("--at-login", Run());             // A new install opens at start
+        Assert.True(Until(() => Run()?.EndsWith("--at-login") == true));    // A new install opens at start (Mono's registry file is written a moment later)
         running.OnUi(running.Item(Strings.L("safari_app_open_at_start")).PerformClick);
         Assert.Null(Run());
         running.OnUi(running.Item(Strings.L("settings_stats_heading")).PerformClick);
@@ -229,7 +233,7 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
         {
             Assert.True(Until(() => runtime.Ready));
             Assert.True(Until(() => runtime.LatestStorage["waited"]?.GetValue<int>() == 7));
-            Assert.Contains("\"waited\":7", File.ReadAllText(Path.Combine(Paths.Data, "runtime-storage.json")));
+            Assert.True(Until(() => File.ReadAllText(Path.Combine(Paths.Data, "runtime-storage.json")).Contains("\"waited\":7")));     // the worker's next post
             Assert.Contains("[runtime] ready (extension 0.1.0)", File.ReadAllText(Paths.Log));
         }
         finally { running.OnUi(runtime.Dispose); }
@@ -322,7 +326,7 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
         running.OnUi(() => RunningApp.Of<WebView2>(quick!, "view").CoreWebView2.ExecuteScriptAsync(
             "chrome.webview.postMessage({ kind: 'native', action: 'apply', id: 'a', edits: [{ start: 0, end: 1, replacement: 'I' }] })"));
         Assert.True(Until(() => field.Text == "I think this is fine."));
-        Assert.True(field.Logged("[quick-actions] wrote 1 of 1 change(s) in sleep: select+type"));
+        Assert.True(Until(() => field.Logged("[quick-actions] wrote 1 of 1 change(s) in sleep: select+type")));
     }
 }
 
@@ -337,12 +341,13 @@ sealed class FieldInFront : IDisposable
 
     public FieldInFront(RunningApp running, string text)
     {
+        var checking = running.Item(Strings.L("safari_app_every_app"));
+        running.OnUi(checking.PerformClick);     // off before the field shows, so only the new engine looks at it
+        AppTests.Until(() => Process.GetProcessById(app.Id).ProcessName == "sleep");     // named by its file only once it runs
         File.WriteAllText(file, text);
         File.Delete(file + ".sel");
         Environment.SetEnvironmentVariable("PWA_FIELD_FILE", file);
         Environment.SetEnvironmentVariable("PWA_FIELD_PID", app.Id.ToString());
-        var checking = running.Item(Strings.L("safari_app_every_app"));
-        running.OnUi(checking.PerformClick);
         running.OnUi(checking.PerformClick);
     }
 
