@@ -179,18 +179,20 @@ namespace Interop.UIAutomationClient
                 var at = System.IO.File.Exists(File + ".sel") ? Read(File + ".sel").Split(' ') : ["0", "0"];
                 return (Math.Min(int.Parse(at[0]), length), Math.Min(int.Parse(at[1]), length));
             }
-            set
-            {
-                // shared so that a look on another thread and this write don't refuse each other
-                using var writer = new StreamWriter(new FileStream(File + ".sel", FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
-                writer.Write($"{value.Start} {value.End}");
-            }
+            set => Write(File + ".sel", $"{value.Start} {value.End}");
         }
 
         private static string Read(string path)
         {
             using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
             return reader.ReadToEnd();
+        }
+
+        // shared so that a look on another thread and this write don't refuse each other
+        private static void Write(string path, string text)
+        {
+            using var writer = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
+            writer.Write(text);
         }
 
         public int CurrentProcessId => int.Parse(Process);
@@ -224,11 +226,7 @@ namespace Interop.UIAutomationClient
         public string CurrentValue => Text;
         public int CurrentIsReadOnly => 0;
 
-        public void SetValue(string val)
-        {
-            using var writer = new StreamWriter(new FileStream(File, FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
-            writer.Write(val);
-        }
+        public void SetValue(string val) => Write(File, val);
     }
 
     internal sealed class Ranges(params IUIAutomationTextRange[] ranges) : IUIAutomationTextRangeArray

@@ -130,12 +130,13 @@ static void write_field(const WCHAR *text, size_t length, const size_t sel[2]) {
 typedef void (*WINEVENTPROC)(HANDLE hook, UINT event, HANDLE window, int32_t object, int32_t child, UINT thread, UINT time);
 enum { EVENT_OBJECT_FOCUS = 0x8005, OBJID_CLIENT = -4, CHILDID_SELF = 0 };
 HANDLE SetWinEventHook(UINT min, UINT max, HANDLE module, WINEVENTPROC proc, UINT process, UINT thread, UINT flags) {
-    HANDLE hook = new_handle();
-    struct timespec now;
-    clock_gettime(CLOCK_MONOTONIC, &now);
-    if (field() && min <= EVENT_OBJECT_FOCUS && EVENT_OBJECT_FOCUS <= max)
-        proc(hook, EVENT_OBJECT_FOCUS, field(), OBJID_CLIENT, CHILDID_SELF, field_process,
+    HANDLE hook = new_handle(), window = field();
+    if (window && min <= EVENT_OBJECT_FOCUS && EVENT_OBJECT_FOCUS <= max) {
+        struct timespec now;
+        clock_gettime(CLOCK_MONOTONIC, &now);
+        proc(hook, EVENT_OBJECT_FOCUS, window, OBJID_CLIENT, CHILDID_SELF, field_process,
              (UINT)(now.tv_sec * 1000 + now.tv_nsec / 1000000));
+    }
     return hook;
 }
 BOOL UnhookWinEvent(HANDLE hook) { return hook != 0; }
