@@ -320,13 +320,64 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
     public void AQuickActionsApply_LandsInTheField()
     {
         using var field = new FieldInFront(running, "i think this is fine.");
-        QuickActions? quick = null;
-        Assert.True(Until(() => (quick = RunningApp.Of<QuickActions?>(running.Field<EveryAppChecker>("everyApp"), "quick")) is not null
-            && RunningApp.Of<bool>(quick, "loaded") && field.Logged("a field in sleep")));
-        running.OnUi(() => RunningApp.Of<WebView2>(quick!, "view").CoreWebView2.ExecuteScriptAsync(
+        var quick = QuickActionsOn(field);
+        running.OnUi(() => RunningApp.Of<WebView2>(quick, "view").CoreWebView2.ExecuteScriptAsync(
             "chrome.webview.postMessage({ kind: 'native', action: 'apply', id: 'a', edits: [{ start: 0, end: 1, replacement: 'I' }] })"));
         Assert.True(Until(() => field.Text == "I think this is fine."));
         Assert.True(Until(() => field.Logged("[quick-actions] wrote 1 of 1 change(s) in sleep: select+type")));
+    }
+
+    /// <summary>Quick Actions once its page is loaded and has been told of the field's text.</summary>
+    QuickActions QuickActionsOn(FieldInFront field)
+    {
+        QuickActions? quick = null;
+        Assert.True(Until(() => (quick = RunningApp.Of<QuickActions?>(running.Field<EveryAppChecker>("everyApp"), "quick")) is not null
+            && RunningApp.Of<bool>(quick, "loaded") && RunningApp.Of<FieldState?>(quick, "field")?.Text == field.Text));
+        return quick!;
+    }
+
+    [Fact]
+    public void AQuickActionsInsert_IsPastedAtTheCaretAndTheClipboardComesBack()
+    {
+        using var field = new FieldInFront(running, "i think this is fine.");
+        var quick = QuickActionsOn(field);
+        running.OnUi(() => Clipboard.SetText("the user's own"));
+        running.OnUi(() => RunningApp.Of<WebView2>(quick, "view").CoreWebView2.ExecuteScriptAsync(
+            "chrome.webview.postMessage({ kind: 'native', action: 'insert', id: 'i', text: 'Well, ', start: 0 })"));
+        Assert.True(Until(() => field.Text == "Well, i think this is fine."));
+        Assert.True(Until(() => field.Logged("[quick-actions] wrote with a prompt in sleep: paste, 6 chars")));
+        var held = "";
+        Assert.True(Until(() => { running.OnUi(() => held = Clipboard.GetText()); return held == "the user's own"; }));
+    }
+
+    static void Xdotool(string arguments) => Process.Start("xdotool", arguments).WaitForExit();
+
+    /// <summary>The moments Quick Actions offers itself in, heard from the virtual screen's mouse and keys.</summary>
+    [Fact]
+    public void QuickActionsOffers_OnAClickIntoAnEmptyField_OnANewLine_AndOnAPasteInAnAiChat()
+    {
+        using (var field = new FieldInFront(running, ""))
+        {
+            var quick = QuickActionsOn(field);
+            Xdotool("mousemove 300 210 click 1");
+            Assert.True(Until(() => field.Logged("[quick-actions] shown in sleep")));
+            Xdotool("key Escape");
+            Assert.True(Until(() => field.Logged("[quick-actions] hidden")));
+            field.Write("Dear Sam,", 9);
+            Assert.True(Until(() => RunningApp.Of<FieldState?>(quick, "field")?.Text == "Dear Sam,"));
+            Xdotool("key Return");
+            Thread.Sleep(2000);
+            Assert.False(RunningApp.Of<bool>(quick, "shown"));     // not while the app might still show a dialog
+            Assert.True(Until(() => RunningApp.Of<bool>(quick, "shown")));
+        }
+        using (var chat = new FieldInFront(running, "Fix this:", "ChatGPT"))
+        {
+            var quick = QuickActionsOn(chat);
+            Xdotool("key ctrl+v");
+            Assert.True(Until(() => RunningApp.Of<FieldState?>(quick, "pasteBefore") is not null));
+            chat.Write("Fix this:\nit work well.", 23);
+            Assert.True(Until(() => chat.Logged("[quick-actions] pasted 14 chars in ChatGPT") && RunningApp.Of<bool>(quick, "shown")));
+        }
     }
 }
 
@@ -336,14 +387,18 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
 sealed class FieldInFront : IDisposable
 {
     readonly string file = Path.Combine(Paths.Data, "field.txt");
-    readonly Process app = Process.Start("sleep", "600");
+    readonly Process app;
     readonly int logStart = File.ReadAllText(Paths.Log).Length;
 
-    public FieldInFront(RunningApp running, string text)
+    /// <summary>The app is sleep, or a copy of it under another name.</summary>
+    public FieldInFront(RunningApp running, string text, string name = "sleep")
     {
+        var program = Path.Combine(Paths.Data, name);
+        if (name != "sleep" && !File.Exists(program)) File.Copy("/bin/sleep", program);
+        app = Process.Start(name == "sleep" ? name : program, "600");
         var checking = running.Item(Strings.L("safari_app_every_app"));
         running.OnUi(checking.PerformClick);     // off before the field shows, so only the new engine looks at it
-        AppTests.Until(() => Process.GetProcessById(app.Id).ProcessName == "sleep");     // named by its file only once it runs
+        AppTests.Until(() => Process.GetProcessById(app.Id).ProcessName == name);     // named by its file only once it runs
         File.WriteAllText(file, text);
         File.Delete(file + ".sel");
         Environment.SetEnvironmentVariable("PWA_FIELD_FILE", file);
@@ -352,6 +407,13 @@ sealed class FieldInFront : IDisposable
     }
 
     public string Text => File.ReadAllText(file);
+
+    /// <summary>What the user typed, and the caret after it.</summary>
+    public void Write(string text, int caret)
+    {
+        File.WriteAllText(file + ".sel", $"{caret} {caret}");
+        File.WriteAllText(file, text);
+    }
 
     public bool Logged(string line) => File.ReadAllText(Paths.Log).Substring(logStart).Contains(line);
 
