@@ -170,7 +170,7 @@ typedef struct { POINT at; UINT data, flags, time; uintptr_t extra; } MSLLHOOKST
 typedef struct { UINT vk, scan, flags, time; uintptr_t extra; } KBDLLHOOKSTRUCT;
 enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, HC_ACTION = 0, LLKHF_ALTDOWN = 0x20, WM_KEYDOWN = 0x100, WM_SYSKEYDOWN = 0x104,
        WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202, WM_RBUTTONDOWN = 0x204, WM_RBUTTONUP = 0x205, WM_MOUSEWHEEL = 0x20A,
-       WM_MOUSEHWHEEL = 0x20E, VK_LSHIFT = 0xA0, VK_LMENU = 0xA4 };
+       WM_MOUSEHWHEEL = 0x20E, VK_LSHIFT = 0xA0, VK_LCONTROL = 0xA2, VK_LMENU = 0xA4 };
 
 /* Which keys are down, by virtual-key code, as the keyboard hooks' events left them. */
 static volatile unsigned char keys_down[256];
@@ -183,7 +183,7 @@ static UINT virtual_key(KeySym key) {
     case XK_Return: return 0x0D;
     case XK_Escape: return 0x1B;
     case XK_Shift_L: case XK_Shift_R: return VK_LSHIFT + (key == XK_Shift_R);
-    case XK_Control_L: case XK_Control_R: return VK_LSHIFT + 2 + (key == XK_Control_R);
+    case XK_Control_L: case XK_Control_R: return VK_LCONTROL + (key == XK_Control_R);
     case XK_Alt_L: case XK_Alt_R: return VK_LMENU + (key == XK_Alt_R);
     }
     return 0xFF;
