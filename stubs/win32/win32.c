@@ -193,20 +193,22 @@ static void heard(XPointer closure, XRecordInterceptData *got) {
     HOOK *hook = (HOOK *)closure;
     xEvent *event = (xEvent *)got->data;
     if (got->category == XRecordFromServer && !hook->stop) {
-        int type = event->u.u.type & 0x7F, button = event->u.u.detail, down = type == KeyPress || type == ButtonPress;
+        /* the detail is the key's keycode, or the button: 1 left, 3 right, 4 and 5 the wheel up and down, 6 and 7 left and right */
+        int type = event->u.u.type & 0x7F, detail = event->u.u.detail, down = type == KeyPress || type == ButtonPress;
         UINT time = event->u.keyButtonPointer.time;
         if (hook->kind == WH_KEYBOARD_LL) {
-            UINT vk = virtual_key(XkbKeycodeToKeysym(hook->control, event->u.u.detail, 0, 0));
+            UINT vk = virtual_key(XkbKeycodeToKeysym(hook->control, detail, 0, 0));
             keys_down[vk] = down;
             int alt = keys_down[VK_LMENU] || keys_down[VK_LMENU + 1];
-            KBDLLHOOKSTRUCT key = { vk, event->u.u.detail - 8, alt ? LLKHF_ALTDOWN : 0, time, 0 };
+            KBDLLHOOKSTRUCT key = { vk, detail - 8, alt ? LLKHF_ALTDOWN : 0, time, 0 };
             if (down) hook->proc(HC_ACTION, alt ? WM_SYSKEYDOWN : WM_KEYDOWN, &key);
         } else {
-            MSLLHOOKSTRUCT mouse = { { event->u.keyButtonPointer.rootX, event->u.keyButtonPointer.rootY }, 0, 0, time, 0 };
-            /* X's buttons: 1 left, 3 right, 4 and 5 the wheel up and down, 6 and 7 left and right */
-            int message = button == 1 ? (down ? WM_LBUTTONDOWN : WM_LBUTTONUP) : button == 3 ? (down ? WM_RBUTTONDOWN : WM_RBUTTONUP)
-                : button >= 4 && button <= 7 && down ? (button < 6 ? WM_MOUSEWHEEL : WM_MOUSEHWHEEL) : 0;
-            mouse.data = (UINT)(uint16_t)(button == 4 || button == 7 ? 120 : -120) << 16; /* the wheel's turn */
+            int wheel = detail >= 4 && detail <= 7;
+            /* the wheel's turn in the high word, away from the user or to the right positive; 0 for a button */
+            MSLLHOOKSTRUCT mouse = { { event->u.keyButtonPointer.rootX, event->u.keyButtonPointer.rootY },
+                                     wheel ? (UINT)(uint16_t)(detail == 4 || detail == 7 ? 120 : -120) << 16 : 0, 0, time, 0 };
+            int message = detail == 1 ? (down ? WM_LBUTTONDOWN : WM_LBUTTONUP) : detail == 3 ? (down ? WM_RBUTTONDOWN : WM_RBUTTONUP)
+                : wheel && down ? (detail < 6 ? WM_MOUSEWHEEL : WM_MOUSEHWHEEL) : 0;
             if (message) hook->proc(HC_ACTION, message, &mouse);
         }
     }
@@ -359,8 +361,8 @@ int GetSystemMetrics(int index) { return index == 36 || index == 37 ? 4 : 0; } /
 /* A key as the keyboard hooks last heard it (the high bit while down); Shift, Ctrl and Alt are
    either one of their pair. */
 int16_t GetAsyncKeyState(int key) {
-    int down = key >= 0x10 && key <= 0x12 ? keys_down[VK_LSHIFT + 2 * (key - 0x10)] | keys_down[VK_LSHIFT + 2 * (key - 0x10) + 1]
-        : key >= 0 && key < 256 && keys_down[key];
+    int pair = VK_LSHIFT + 2 * (key - 0x10); /* VK_SHIFT, VK_CONTROL and VK_MENU's left and right keys */
+    int down = key >= 0x10 && key <= 0x12 ? keys_down[pair] | keys_down[pair + 1] : key >= 0 && key < 256 && keys_down[key];
     return down ? (int16_t)0x8000 : 0;
 }
 
