@@ -159,6 +159,12 @@ internal static partial class ErrorReport
                 {
                     Early.Add(message);
                 }
+                down = runtimeDown;
+            }
+            // RuntimeDown or Flush may have drained the queue since the flag was read: drained again.
+            if (down || UsageStats.Runtime is { Ready: true })
+            {
+                Drain();
             }
             return;
         }

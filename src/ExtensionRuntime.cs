@@ -21,7 +21,7 @@ internal sealed class ExtensionRuntime : IDisposable
 
     // The WebView2 is never shown. It only gives the extension's code a place to run.
     private readonly Form window;
-    private readonly WebView2 view;
+    private WebView2 view;
     private readonly bool               debug;
     private int                         counter;
     public Action<string, JsonObject>? OnTelemetry;
@@ -133,7 +133,15 @@ internal sealed class ExtensionRuntime : IDisposable
             Restarted();
             // Restarted runs before the reload so that Ready is false, and anything asked while
             // the page loads again is queued until the new page reports ready.
-            core.Reload();
+            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited) core.Reload();
+            // The browser process took the view with it, closed for good: a new view starts over
+            // once this handler has returned.
+            else window.BeginInvoke(new Action(() =>
+            {
+                view.Dispose();
+                window.Controls.Add(view = new WebView2 { Dock = DockStyle.Fill });
+                _ = StartAsync();
+            }));
         };
         core.NavigationCompleted += (_, e) =>
         {

@@ -177,7 +177,8 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
             // PageState(false, false) hides everything and returns the keyboard.
             loaded = false;
             PageState(false, false);
-            core.Reload();
+            // A browser process that ended closed the view for good: it can't be reloaded.
+            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited) core.Reload();
         };
 
         runtime.Attach(this);
@@ -660,7 +661,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         wait.Tick += (_, _) => {
             // A timer that finds nothing pending stops itself.
             if (pendingWrite is not { } item) { wait.Stop(); wait.Dispose(); return; }
-            if (field is { } current && Same(current, sentField) && NativeMethods.GetForegroundWindow() != window.Handle) {
+            if (field is { } current && Same(current, expected) && NativeMethods.GetForegroundWindow() != window.Handle) {
                 pendingWrite = null;
                 wait.Stop();
                 wait.Dispose();

@@ -40,7 +40,12 @@ static partial class UsageStats
                 ["event"] = name,
                 ["props"] = props?.DeepClone() ?? new JsonObject(),
             }, _ => { });
-        else lock (Early) if (Early.Count < 20) Early.Add((name, props?.DeepClone() as JsonObject));
+        else
+        {
+            lock (Early) if (Early.Count < 20) Early.Add((name, props?.DeepClone() as JsonObject));
+            // The runtime may have got ready, and Flush run, since it was looked at.
+            if (Runtime is { Ready: true }) Flush();
+        }
     }
 
     /// <summary>

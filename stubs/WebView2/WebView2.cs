@@ -44,7 +44,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
     public enum CoreWebView2PermissionKind { ClipboardRead }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2ProcessFailedKind { RenderProcessExited }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
     public enum CoreWebView2ProcessFailedReason { Unexpected }
     public enum CoreWebView2WebErrorStatus { Unknown }
 

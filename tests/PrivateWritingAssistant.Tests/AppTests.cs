@@ -325,6 +325,15 @@ public sealed class AppTests(RunningApp running) : IClassFixture<RunningApp>
             "chrome.webview.postMessage({ kind: 'native', action: 'apply', id: 'a', edits: [{ start: 0, end: 1, replacement: 'I' }] })"));
         Assert.True(Until(() => field.Text == "I think this is fine."));
         Assert.True(Until(() => field.Logged("[quick-actions] wrote 1 of 1 change(s) in sleep: select+type")));
+
+        // Asked while the app has let go of the field, which then comes back with other text: not written
+        QuickActionsOn(field);
+        running.OnUi(() => quick.FieldChanged(null, []));
+        running.OnUi(() => RunningApp.Of<WebView2>(quick, "view").CoreWebView2.ExecuteScriptAsync(
+            "chrome.webview.postMessage({ kind: 'native', action: 'apply', id: 'b', edits: [{ start: 0, end: 1, replacement: 'W' }] })"));
+        field.Write("It is fine.", 0);
+        Assert.True(Until(() => field.Logged("[quick-actions] not written: the field changed")));
+        Assert.Equal("It is fine.", field.Text);
     }
 
     /// <summary>Quick Actions once its page is loaded and has been told of the field's text.</summary>
