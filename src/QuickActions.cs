@@ -172,13 +172,14 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
             e.State = e.PermissionKind == CoreWebView2PermissionKind.ClipboardRead
                 ? CoreWebView2PermissionState.Deny : CoreWebView2PermissionState.Allow;
         core.ProcessFailed += (_, e) => {
-            Log($"the page's process ended ({e.ProcessFailedKind}); reloading");
+            var closed = e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited;
+            Log($"the page's process ended ({e.ProcessFailedKind}){(closed ? "" : "; reloading")}");
             // Marking the page unloaded stops Native calls until the reloaded page says "loaded".
             // PageState(false, false) hides everything and returns the keyboard.
             loaded = false;
             PageState(false, false);
             // A browser process that ended closed the view for good: it can't be reloaded.
-            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited) core.Reload();
+            if (!closed) core.Reload();
         };
 
         runtime.Attach(this);
