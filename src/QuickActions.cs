@@ -7,7 +7,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace PrivateWritingAssistant;
 
-// BEXT-404: the extension's toolbar, drawn by a WebView page into its own window, which is shaped to what
+// The extension's toolbar, drawn by a WebView page into its own window, which is shaped to what
 // the page shows: the pill, the empty-field offer, the paste offer and the cards that write into the
 // focused field.
 
@@ -35,7 +35,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
     bool mouseHeld;
     FieldState? field;
     FieldState? sentField;
-    (Point, long)? lastMouseUp;
+    (Point At, long Time)? lastMouseUp;
     long lastClick;
     string lastSaid = "";
     /// <summary>
@@ -52,20 +52,20 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
     List<(Rectangle R, int Round)> boxes = [];
     IReadOnlyList<(int Start, int End, string Original, string Replacement)> issues = [];
 
-    // BEXT-455: the "New line" offer rides on the app's own Enter. A plain Enter arms a wait; a caret
+    // The "New line" offer rides on the app's own Enter. A plain Enter arms a wait; a caret
     // that then still rests in the same field with the same text after a longer look is offered a new line.
     readonly System.Windows.Forms.Timer enterWait = new();
     int enterStage; // 0 idle, 1 no caret yet, 2 caret waiting out a dialog that never appears
     FieldState? enterField;
 
-    // BEXT-455: a paste into an AI chat's composer, looked at half a second after Ctrl+V.
+    // A paste into an AI chat's composer, looked at half a second after Ctrl+V.
     readonly System.Windows.Forms.Timer pasteWait = new() { Interval = 500 };
     FieldState? pasteBefore;
 
-    // BEXT-459: fired when the page's surfaces show or hide.
+    // Fired when the page's surfaces show or hide.
     public Action<bool>? OnPillUp;
 
-    // BEXT-459: reports the boxes and tints the page draws, whenever they change.
+    // Reports the boxes and tints the page draws, whenever they change.
     const string BoxesScript = """
 (() => {
   const TINTS = new Set(['ODGC-SCOPE', 'ODGC-PASTE-TINT']);
@@ -85,7 +85,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         continue;
       }
       // The host's own box only when nothing inside it draws: a pill's host is as big as the pill but square,
-      // and its corners would show the page's see-through background as black (BEXT-404).
+      // and its corners would show the page's see-through background as black.
       const own = host.getBoundingClientRect();
       const before = boxes.length;
       const stack = [...host.shadowRoot.children];
@@ -159,7 +159,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         core.Settings.IsStatusBarEnabled = false;
         core.Settings.IsZoomControlEnabled = false;
         core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-        core.SetVirtualHostNameToFolderMapping("extension.pwa.example", ExtensionRuntime.Root, CoreWebView2HostResourceAccessKind.Deny);
+        core.SetVirtualHostNameToFolderMapping(ExtensionRuntime.Host, ExtensionRuntime.Root, CoreWebView2HostResourceAccessKind.Deny);
 
         await core.AddScriptToExecuteOnDocumentCreatedAsync(runtime.ContentBoot() + "\n" + BoxesScript);
         core.WebMessageReceived += (_, e) => Received(e.WebMessageAsJson);
@@ -435,9 +435,9 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         enterStage = 0;
         // a key typed into one of our own cards is the user's reply, not a new field
         if (NativeMethods.GetForegroundWindow() == window.Handle) return;
-        if (vk == 27 && shown) Native("outside");
-        if (vk == 13 && !ctrl && !alt) ArmNewLine(); // plain Enter at the caret: might begin a line below
-        if (vk == 86 && ctrl && !alt) ArmPaste();
+        if (vk == (int)Keys.Escape && shown) Native("outside");
+        if (vk == (int)Keys.Enter && !ctrl && !alt) ArmNewLine(); // plain Enter at the caret: might begin a line below
+        if (vk == (int)Keys.V && ctrl && !alt) ArmPaste();
     }
 
     void Rescan(int delay) {
@@ -446,7 +446,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         rescan.Start();
     }
 
-    // BEXT-381: the click invitation -- a field clicked within the last second and still empty offers
+    // The click invitation -- a field clicked within the last second and still empty offers
     // once per field instance.
     void ClickedField() {
         // Fires only within a second of a single click, and only for a known field that is empty
@@ -460,7 +460,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         OfferBlank("empty", current);
     }
 
-    // BEXT-455: "New line" -- a plain Enter in a multi-line field arms a first look at the caret.
+    // "New line" -- a plain Enter in a multi-line field arms a first look at the caret.
     void ArmNewLine() {
         if (field is not { Id: > 0 } f || f.SingleLine || NativeApps.Chat.Contains(f.App)) return; // chats send on Enter
         enterStage = 1;
@@ -510,7 +510,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         });
     }
 
-    // ----- BEXT-455: a paste that left lines behind, once
+    // ----- a paste that left lines behind, once
 
     void ArmPaste() {
         pasteWait.Stop();
@@ -616,9 +616,9 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
     }
 
     Rectangle AnchorFallback(FieldState f) {
-        if (lastMouseUp is { } mouse && Environment.TickCount64 - mouse.Item2 < 2000
-            && Rectangle.Inflate(f.Bounds, 4, 4).Contains(mouse.Item1))
-            return new Rectangle(mouse.Item1.X - 1, mouse.Item1.Y - 9, 2, 18);
+        if (lastMouseUp is { } mouse && Environment.TickCount64 - mouse.Time < 2000
+            && Rectangle.Inflate(f.Bounds, 4, 4).Contains(mouse.At))
+            return new Rectangle(mouse.At.X - 1, mouse.At.Y - 9, 2, 18);
         return new Rectangle(f.Bounds.Left + 8, Math.Max(f.Bounds.Top, f.Bounds.Bottom - 26), 2, 18);
     }
 
@@ -654,7 +654,7 @@ sealed class QuickActions: IRuntimeContent, IDisposable {
         // is not in the foreground, which would otherwise take the keystrokes.
         if (field is { } current && Same(current, expected) && NativeMethods.GetForegroundWindow() != window.Handle) { run(current); return; }
         // an earlier request still waiting fails before this one takes its place
-        if (pendingWrite is { } old) old.Item4();
+        if (pendingWrite is { } old) old.Fail();
         // The request lives for two seconds from now.
         pendingWrite = (expected.Token, expected.Id, run, fail, Environment.TickCount64 + 2_000);
         // waits for the field to come back into focus unchanged
