@@ -247,11 +247,11 @@ internal sealed class EveryAppChecker : IDisposable
         {
             // The timer may fire after the field changed or before the store was set up for it.
             // Then nothing is sent.
-            if (field is not { Id: > 0 } asked2 || asked2.Id != checkedField || !runtime.Ready) return;
+            if (field is not { Id: > 0 } current || current.Id != checkedField || !runtime.Ready) return;
             var sent = await runtime.Store("request", (JsonNode?)null, new JsonObject());
             if (sent?["items"] is not JsonArray items)
                 items = new JsonArray();
-            Log($"text settled in {asked2.App}: {sent?["sentences"]?.GetValue<int>() ?? 0} sentences, {items.Count} to check");
+            Log($"text settled in {current.App}: {sent?["sentences"]?.GetValue<int>() ?? 0} sentences, {items.Count} to check");
             if (items.Count == 0) { Draw(); return; }
             // Set once, before the first answer. Only that answer's latency is logged.
             if (!answered && asked == 0) asked = Environment.TickCount64;
@@ -388,7 +388,7 @@ internal sealed class EveryAppChecker : IDisposable
         else underlines.Hide();
         var shown = found is null ? null : found.Boxes.FirstOrDefault().Rects?.FirstOrDefault();
         // Centre of the first rect: Left 100, Width 30 gives x = 115.
-        var note = found is null ? "" : $"{found.Boxes.Count} underlined word(s)" + (shown is { } f0 ? $", first at {(int)(f0.Left + f0.Width / 2f)},{(int)(f0.Top + f0.Height / 2f)}" : "");
+        var note = found is null ? "" : $"{found.Boxes.Count} underlined word(s)" + (shown is { } first ? $", first at {(int)(first.Left + first.Width / 2f)},{(int)(first.Top + first.Height / 2f)}" : "");
         if (note != lastDrawn && note != "") { Log(note + " in " + f.App); lastDrawn = note; }
         // A card is not left over text that is moving: it would be gone by the time
         // anyone clicked it.
@@ -414,17 +414,17 @@ internal sealed class EveryAppChecker : IDisposable
                 }
                 // Counted by start only, over [Start, End). A suggestion that crosses into the
                 // next page counts for the page it starts on.
-                var found2 = suggestions.Count(s => s.Start >= page.Start && s.Start < page.End);
+                var onPage = suggestions.Count(s => s.Start >= page.Start && s.Start < page.End);
                 // A pending settle marks every page as checking. A waiting sentence marks only the
                 // pages it overlaps: page 0..100 and sentence 95..120 overlap.
                 var live = settle.Enabled || waiting.Any(w => w.start < page.End && w.end > page.Start);
                 // Precedence: unavailable, then checking, then issues, then clear.
                 var look = unavailable ? BadgeWindow.Look.Unavailable : live ? BadgeWindow.Look.Checking
-                    : found2 > 0 ? BadgeWindow.Look.Issues : BadgeWindow.Look.Clear;
+                    : onPage > 0 ? BadgeWindow.Look.Issues : BadgeWindow.Look.Clear;
                 // An empty intersection means the page is off screen, so its badge is hidden.
                 var area = Rectangle.Intersect(page.Bounds, f.Bounds);
                 if (f.Moving || area.IsEmpty) pageBadges[i].Hide();
-                else pageBadges[i].Show(area, look, found2);
+                else pageBadges[i].Show(area, look, onPage);
                 // The list open for this page follows its badge when the page scrolls.
                 if (panelView == "list" && listSpan is var spanNow && page.Start == spanNow?.start && page.End == spanNow.Value.end
                     && pageBadges[i].Visible && listAnchor != pageBadges[i].Bounds)
@@ -443,12 +443,12 @@ internal sealed class EveryAppChecker : IDisposable
             return;
         }
         HidePageBadges(0);
-        var look2 = unavailable ? BadgeWindow.Look.Unavailable : checking || settle.Enabled ? BadgeWindow.Look.Checking :
+        var fieldLook = unavailable ? BadgeWindow.Look.Unavailable : checking || settle.Enabled ? BadgeWindow.Look.Checking :
             suggestions.Count > 0 ? BadgeWindow.Look.Issues : BadgeWindow.Look.Clear;
         // Falls back to the field bounds when the field gives no badge area.
-        badge.Show(f.BadgeArea.IsEmpty ? f.Bounds : f.BadgeArea, look2, suggestions.Count);
+        badge.Show(f.BadgeArea.IsEmpty ? f.Bounds : f.BadgeArea, fieldLook, suggestions.Count);
         LogBadges(f.App, badge.Visible ? badge.Shows : "");
-        BadgeShown(f, look2);
+        BadgeShown(f, fieldLook);
         panel.Raise();
     }
 
@@ -509,7 +509,7 @@ internal sealed class EveryAppChecker : IDisposable
         var f = field;
         if (f is not { Id: > 0 }) return;
         // A caret mark counts only while it is still among the current suggestions.
-        var inside = f.CaretMark is { } mention && suggestions.Any(s => s.Id == mention) ? f.CaretMark : null;
+        var inside = f.CaretMark is { } mark && suggestions.Any(s => s.Id == mark) ? f.CaretMark : null;
         var moved = f.CaretMoves != caretMoves;
         caretMoves = f.CaretMoves;
         // A suggestion closed on purpose stays closed while the caret sits in it.
