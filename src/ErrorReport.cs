@@ -38,17 +38,17 @@ internal static partial class ErrorReport
     public static string Line(string area, string stage, string code, JsonObject props)
     {
         // Hostname goes last rather than into the sort, so it is findable without reading every other property.
-        var restMain = new List<string> { $"[error] {area}/{stage} {code}" };
+        var parts = new List<string> { $"[error] {area}/{stage} {code}" };
         // Values are written as JSON with the outer quotes trimmed, so a string prints bare while
         // numbers and booleans print as they are.
-        restMain.AddRange(props.Where(p => p.Key != "hostname")
+        parts.AddRange(props.Where(p => p.Key != "hostname")
                              .OrderBy(p => p.Key, StringComparer.Ordinal)
                              .Select(p => p.Key + "=" + p.Value?.ToJsonString().Trim('"')));
         if (props["hostname"]?.GetValue<string>() is { Length: > 0 } host)
         {
-            restMain.Add("on " + host);
+            parts.Add("on " + host);
         }
-        return string.Join(' ', restMain);
+        return string.Join(' ', parts);
     }
 
     public static void Report(string area, string stage, string code, JsonObject? props = null, string detail = "")
@@ -253,7 +253,7 @@ internal static partial class ErrorReport
             }
             return (key, host);
         }
-        catch (Exception unneeded) when (unneeded is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             return null;
         }
@@ -283,7 +283,7 @@ internal static partial class ErrorReport
             File.Move(StoragePath + ".new", StoragePath, overwrite: true);
             return made;
         }
-        catch (Exception unneeded) when (unneeded is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException)
         {
             // No id this session: the report is dropped.
             return null;
@@ -468,7 +468,7 @@ internal static partial class ErrorReport
             stash.Remove("at");
             Report("app_runtime", "crash", code, stash);
         }
-        catch (Exception unneeded) when (unneeded is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or JsonException or InvalidOperationException or UnauthorizedAccessException)
         {
             // A stash that won't parse must not keep the shell from opening.
         }

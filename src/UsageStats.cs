@@ -76,13 +76,13 @@ static partial class UsageStats
 
         var props = body["properties"] as JsonObject ?? new();
         // These events never carry the front app as hostname.
-        var since = name.StartsWith("app_", StringComparison.Ordinal) || name == "$exception" || name == "model_health";
+        var noFrontApp = name.StartsWith("app_", StringComparison.Ordinal) || name == "$exception" || name == "model_health";
 
         props["app"] = "windows_app";            // overriding anything that came with it
         props.Remove("browser_name");
         // An error from the app itself keeps the hostname it came with; anything else gets the app in front.
         var native = name == "error_occurred" && props["area"]?.GetValue<string>() is { } area && area.StartsWith("app_", StringComparison.Ordinal);
-        var target = native ? props["hostname"]?.GetValue<string>() : (since ? null : FrontApp?.Invoke());
+        var target = native ? props["hostname"]?.GetValue<string>() : (noFrontApp ? null : FrontApp?.Invoke());
         if (!string.IsNullOrEmpty(target)) props["hostname"] = target.ToLowerInvariant(); else props.Remove("hostname");
         // Build 22000 and above is reported as 11; anything lower is reported as 10.
         props["os_version"] = Environment.OSVersion.Version.Build >= 22000 ? 11 : 10;
