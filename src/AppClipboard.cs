@@ -77,9 +77,8 @@ static class AppClipboard
         // and a fragment of "<b>é</b>" is 9 bytes, giving an EndFragment of 181.
         var startFragment = start + Encoding.UTF8.GetByteCount(before);
         var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
-        var full = string.Format(header, start, start + Encoding.UTF8.GetByteCount(before + fragment + after), startFragment, endFragment)
+        return string.Format(header, start, start + Encoding.UTF8.GetByteCount(before + fragment + after), startFragment, endFragment)
                  + before + fragment + after;
-        return full;
     }
 }
 

@@ -714,8 +714,7 @@ sealed class TrayApp : ApplicationContext
     void SetState(ModelState next, string? custom = null)
     {
         state = next;
-        var model = currentModel;
-        var name = model.Name;
+        var name = currentModel.Name;
         string text = custom ?? next switch
         {
             ModelState.Starting => Strings.L("safari_app_starting"),
@@ -729,7 +728,7 @@ sealed class TrayApp : ApplicationContext
         {
             // The percentage is received / total as a double: 536,870,912 of 2,147,483,648 gives
             // 0.25. The total > 0 test covers a size not known yet.
-            progressLine.Text = paused ? Strings.L("windows_app_download_paused")!
+            progressLine.Text = paused ? Strings.L("windows_app_download_paused")
                 : total > 0
                     ? Strings.L("safari_app_download_progress", Strings.Bytes(received), Strings.Bytes(total), Strings.Percent((double)received / total))
                     : "";
@@ -875,8 +874,7 @@ sealed class TrayApp : ApplicationContext
     void ShowUsageStatsInfo()
     {
         UsageStats.Record("app_stats_info_opened");
-        const string list = "\n";
-        string text = string.Join(list, [
+        string text = string.Join("\n", [
             Strings.L("settings_stats_lead"),
             Strings.L("settings_stats_text"),
             "",
