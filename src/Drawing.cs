@@ -3,8 +3,6 @@ namespace PrivateWritingAssistant;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 
 /// <summary>
 /// Only Id through Moving are required; SelStart and SelEnd default to -1, below any valid text
